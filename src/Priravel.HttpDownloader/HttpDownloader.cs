@@ -45,7 +45,7 @@ namespace Priravel.HttpDownloader
                     new OnDownloadTotalSizeCalculationStartedEventHandler(OnDownloadTotalSizeCalculationStarted),
                     new OnDownloadTotalSizeCalculationProgressEventHandler(OnDownloadTotalSizeCalculationProgress),
                     new OnDownloadTotalSizeCalculationCompletedEventHandler(OnDownloadTotalSizeCalculationCompleted),
-                    new OnDownloadCompletedEventHandler(OnDownloadCompleted));
+                    new OnDownloadCompletedEventHandler(OnDownloadCompleted), null);
                 CreateDownloaderThread(downloader);
                 _downloaderThread.Start();
 
@@ -76,7 +76,7 @@ namespace Priravel.HttpDownloader
                     new OnDownloadTotalSizeCalculationStartedEventHandler(OnDownloadTotalSizeCalculationStarted),
                     new OnDownloadTotalSizeCalculationProgressEventHandler(OnDownloadTotalSizeCalculationProgress),
                     new OnDownloadTotalSizeCalculationCompletedEventHandler(OnDownloadTotalSizeCalculationCompleted),
-                    new OnDownloadCompletedEventHandler(OnDownloadCompleted));
+                    new OnDownloadCompletedEventHandler(OnDownloadCompleted), new OnDownloadErrorEventHandler(OnDownloadError));
                 CreateDownloaderThread(downloader);
                 _downloaderThread.Start();
             }
@@ -172,6 +172,7 @@ namespace Priravel.HttpDownloader
         internal delegate void OnDownloadTotalSizeCalculationCompletedEventHandler(TaskEventArgs e);
         internal delegate void OnDownloadProgressEventHandler(DownloadTaskProgressEventArgs e);
         internal delegate void OnDownloadCompletedEventHandler(TaskEventArgs e);
+        internal delegate void OnDownloadErrorEventHandler(DownloadTaskErrorEventArgs e);
 
         private class AsyncDownloader
         {
@@ -183,6 +184,7 @@ namespace Priravel.HttpDownloader
             private OnDownloadTotalSizeCalculationProgressEventHandler _totalSizeProgress;
             private OnDownloadTotalSizeCalculationCompletedEventHandler _totalSizeCompleted;
             private OnDownloadCompletedEventHandler _downloadCompleted;
+            private OnDownloadErrorEventHandler _downloadError;
             private byte[] _buffer;
             private bool _isComplete;
             private Exception _exception;
@@ -209,7 +211,7 @@ namespace Priravel.HttpDownloader
 
             internal AsyncDownloader(UpdaterTask task, HttpDownloaderProviderData configuration, OnDownloadProgressEventHandler progressDelegate,
                 OnDownloadTotalSizeCalculationStartedEventHandler totalSizeStarted, OnDownloadTotalSizeCalculationProgressEventHandler totalSizeProgress, 
-                OnDownloadTotalSizeCalculationCompletedEventHandler totalSizeCompleted, OnDownloadCompletedEventHandler downloadCompleted)
+                OnDownloadTotalSizeCalculationCompletedEventHandler totalSizeCompleted, OnDownloadCompletedEventHandler downloadCompleted, OnDownloadErrorEventHandler downloadError)
             {
                 _task = task;
                 _configuration = configuration;
@@ -218,6 +220,7 @@ namespace Priravel.HttpDownloader
                 _totalSizeProgress = totalSizeProgress;
                 _totalSizeCompleted = totalSizeCompleted;
                 _downloadCompleted = downloadCompleted;
+                _downloadError = downloadError;
                 _buffer = new byte[_configuration.DownloadBufferSize];
                 _lastProgressReport = DateTime.MinValue;
             }
@@ -284,6 +287,8 @@ namespace Priravel.HttpDownloader
                 }
                 if (Exception == null)
                     _downloadCompleted(new TaskEventArgs(_task));
+                else if (_downloadError != null)
+                    _downloadError(new DownloadTaskErrorEventArgs(_task, Exception));
                 IsComplete = true;
             }
 
