@@ -342,7 +342,7 @@ namespace Priravel.HttpDownloader
         private const int DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MAX = 5 * 1000;
         
         private int _downloadBufferSize;
-        private int _downloadProgressMaximumProgress;
+        private int _downloadProgressMaximumFrequency;
 
         public HttpDownloaderProviderData()
         {
@@ -377,12 +377,12 @@ namespace Priravel.HttpDownloader
         [System.Xml.Serialization.XmlElement("downloadProgressMaximumFrequency")]
         public int DownloadProgressMaximumFrequency
         {
-            get { return _downloadProgressMaximumProgress; }
+            get { return _downloadProgressMaximumFrequency; }
             set 
             {
                 if (value < DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MIN || value > DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MAX)
                     throw new ArgumentException(string.Format("DownloadProgressMaximumFrequency must be between {0} and {1}",DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MIN,DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MAX));
-                _downloadProgressMaximumProgress = value;
+                _downloadProgressMaximumFrequency = value;
             }
         }
     }
